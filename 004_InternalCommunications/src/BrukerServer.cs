@@ -62,7 +62,7 @@ namespace InternalCommunications
                     ReturnString(ctx, "User not logged in");
                     return;
                 }
-                if (regelsett.GetStatus(bruker) == BrukerStatus.IkkeBegrenset)
+                if (regelsett.GetStatus(bruker) == BrukerStatus.Unlimited)
                 {
                     ReturnString(ctx, "User not limited");
                     return;

@@ -12,7 +12,6 @@ using Common.Regler;
 using RazorEngine;
 using RazorEngine.Templating;
 using CommonConfig;
-using Common.FellesKonstanter;
 
 namespace InternalCommunications
 {
@@ -744,9 +743,9 @@ namespace InternalCommunications
 
       private static OppbruktTidReaksjon _parseOnTimeout(string str)
       {
-         if (str == "logout") return OppbruktTidReaksjon.Logoff;
-         if (str == "lock") return OppbruktTidReaksjon.Lock;
-         return OppbruktTidReaksjon.Nothing;
+         if (str == "logout") return OppbruktTidReaksjon.LoggAv;
+         if (str == "lock") return OppbruktTidReaksjon.LockSession;
+         return OppbruktTidReaksjon.Ingenting;
       }
 
       private static IEnumerable<AdvarselInfoStrings> _lesAdvarslerFraDictionary(IDictionary<string, string> givenValues, string bruker)

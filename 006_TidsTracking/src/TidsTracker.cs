@@ -68,18 +68,18 @@ namespace TidsTracking
                             brukernavn => brukernavn.Equals(this._currentUser, StringComparison.InvariantCultureIgnoreCase));
 
                     var status = regler.GetStatus(brukernavn);
-                    // Over18 users are never tracked or restricted.
-                    if (status == BrukerStatus.Over18)
+                    // Unlimited users are never tracked or restricted.
+                    if (status == BrukerStatus.Unlimited)
                     {
                         return;
                     }
 
                     // Acts on every call regardless of remaining time. Any reaction other than
-                    // LogoutPC locks the session.
-                    if (status == BrukerStatus.Under18)
+                    // LoggAv locks the session.
+                    if (status == BrukerStatus.Blocked)
                     {
-                        var reaksjon = regler.HvaSkjerVedOppbruktTid(_currentUser);
-                        if (reaksjon == OppbruktTidReaksjon.LogoutPC)
+                        var reaksjon = regler.HvaSkjerVedOppbruktTid(brukernavn);
+                        if (reaksjon == OppbruktTidReaksjon.LoggAv)
                         {
                             logoutUser(_currentUser);
                         }
@@ -92,16 +92,16 @@ namespace TidsTracking
                     }
 
                     // Checked before recording, so time stops being counted once it is used up.
-                    // Reactions other than LogoutPC and LockPC do nothing, but recording is still
+                    // Reactions other than LoggAv and LockSession do nothing, but recording is still
                     // skipped.
                     if (!tilstand.TillattVidereBruk(regler, brukernavn))
                     {
                         switch (regler.HvaSkjerVedOppbruktTid(brukernavn))
                         {
-                            case OppbruktTidReaksjon.LogoutPC:
+                            case OppbruktTidReaksjon.LoggAv:
                                 logoutUser(_currentUser);
                                 break;
-                            case OppbruktTidReaksjon.LockPC:
+                            case OppbruktTidReaksjon.LockSession:
                                 lockSession(_currentUser);
                                 break;
                         }
