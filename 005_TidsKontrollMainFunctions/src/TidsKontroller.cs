@@ -62,10 +62,9 @@ namespace TidsKontrollMainFunctions
 
             _logMessage = logMessage;
 
-            // The tick period is fixed at five seconds; oppdateringsfrekvensMillisekunder is not
-            // used here. The timer raises Elapsed on a thread-pool thread, so ticks can overlap
-            // the web servers' access to the tracker.
-            var t = new Timer(5000);
+            // The timer raises Elapsed on a thread-pool thread, so ticks can overlap the web
+            // servers' access to the tracker.
+            var t = new Timer(oppdateringsfrekvensMillisekunder);
             t.Elapsed += t_Tick;
             t.Start();
 

@@ -102,6 +102,20 @@ namespace RazorEngine.Templating
         public override string ToString() { return Value; }
     }
 
+    /// <summary>One part of an attribute value as Razor emits it: the text before it, the value, and whether it is literal.</summary>
+    public class AttributeValue
+    {
+        public string Prefix;
+        public object Value;
+        public bool Literal;
+
+        public static implicit operator AttributeValue(Tuple<Tuple<string, int>, Tuple<object, int>, bool> v) =>
+            new AttributeValue { Prefix = v.Item1.Item1, Value = v.Item2.Item1, Literal = v.Item3 };
+
+        public static implicit operator AttributeValue(Tuple<Tuple<string, int>, Tuple<string, int>, bool> v) =>
+            new AttributeValue { Prefix = v.Item1.Item1, Value = v.Item2.Item1, Literal = v.Item3 };
+    }
+
     public abstract class TemplateBase
     {
         internal StringBuilder Output { get; } = new StringBuilder();
@@ -125,20 +139,20 @@ namespace RazorEngine.Templating
         /// one whose value is true is written with its own name as value (checked="checked").
         /// </summary>
         public void WriteAttribute(string name, Tuple<string, int> prefix, Tuple<string, int> suffix,
-            params Tuple<Tuple<string, int>, Tuple<object, int>, bool>[] values)
+            params AttributeValue[] values)
         {
-            if (values.Length == 1 && !values[0].Item3)
+            if (values.Length == 1 && !values[0].Literal)
             {
-                var single = values[0].Item2.Item1;
+                var single = values[0].Value;
                 if (single == null || false.Equals(single)) return;
                 if (true.Equals(single)) { Output.Append(prefix.Item1).Append(name).Append(suffix.Item1); return; }
             }
             Output.Append(prefix.Item1);
             foreach (var value in values)
             {
-                Output.Append(value.Item1.Item1);
-                if (value.Item3) WriteLiteral(value.Item2.Item1);
-                else Write(value.Item2.Item1);
+                Output.Append(value.Prefix);
+                if (value.Literal) WriteLiteral(value.Value);
+                else Write(value.Value);
             }
             Output.Append(suffix.Item1);
         }

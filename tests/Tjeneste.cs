@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using Common;
+using TidsKontrollMainFunctions;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TimeBreak.Tests
+{
+    /// <summary>
+    /// The service's servers joined by TidsKontroller on a free local port and a temporary
+    /// database, which is also the service's own (DBCommunicationsSingleton), and a browser that
+    /// keeps cookies and follows no redirects.
+    /// </summary>
+    class Tjeneste
+    {
+        public const string Passord = "hemmelig";
+        public readonly IDBCommunication2 Db = TestDb.New();
+        public readonly int Port = LedigPort();
+        public readonly List<string> Hendelser = new List<string>();
+        public readonly TidsKontroller Kontroller;
+        private readonly HttpClient _klient;
+        private readonly Dictionary<string, string> _cookies = new Dictionary<string, string>();
+
+        static Tjeneste()
+        {
+            // FormsAuthentication takes the application's virtual path from here under Mono.
+            AppDomain.CurrentDomain.SetData(".appVPath", "/");
+        }
+
+        public Tjeneste(string passord = Passord, Action<IDBCommunication2> oppsett = null, double tikkMs = 5000, TimeSpan? klientIntervall = null)
+        {
+            if (passord != null)
+                Db.PerformActionOnSettings(s => s.SettHashedPassord(PassordHashing.LagHash(passord)));
+            oppsett?.Invoke(Db);
+            DBCommunicationsSingleton.DbComm = Db;
+            Kontroller = new TidsKontroller(Db, tikkMs, Port, klientIntervall ?? TimeSpan.FromHours(1), TimeSpan.FromSeconds(2),
+                bruker => { lock (Hendelser) Hendelser.Add("logoff " + bruker); },
+                bruker => { lock (Hendelser) Hendelser.Add("lock " + bruker); },
+                melding => System.IO.File.AppendAllText("/tmp/tb.log", melding + "\n"));
+            _klient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+        }
+
+        public static int LedigPort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public HttpResponseMessage Get(string sti) => _send(new HttpRequestMessage(HttpMethod.Get, Url(sti)));
+
+        public HttpResponseMessage Post(string sti, params (string, string)[] felt) =>
+            Post(sti, felt.ToDictionary(f => f.Item1, f => f.Item2));
+
+        public HttpResponseMessage Post(string sti, IDictionary<string, string> felt) =>
+            _send(new HttpRequestMessage(HttpMethod.Post, Url(sti)) { Content = new FormUrlEncodedContent(felt) });
+
+        /// <summary>Keeps each cookie by name, as a browser does for these pages (all under "/").</summary>
+        private HttpResponseMessage _send(HttpRequestMessage melding)
+        {
+            if (_cookies.Any())
+                melding.Headers.Add("Cookie", string.Join("; ", _cookies.Select(c => c.Key + "=" + c.Value)));
+            var svar = _klient.SendAsync(melding).Result;
+            if (svar.Headers.TryGetValues("Set-Cookie", out var satt))
+                foreach (var cookie in satt.SelectMany(c => c.Split(',')).Select(c => c.Split(';')[0].Split(new[] { '=' }, 2)).Where(c => c.Length == 2))
+                    _cookies[cookie[0].Trim()] = cookie[1];
+            return svar;
+        }
+
+        public string Url(string sti) => "http://localhost:" + Port + sti;
+
+        public Tjeneste LoggInn()
+        {
+            var svar = Post("/", ("Passord", Passord));
+            Assert.Equal(HttpStatusCode.Found, svar.StatusCode);
+            return this;
+        }
+    }
+
+    static class SvarExtensions
+    {
+        public static string Tekst(this HttpResponseMessage svar) => svar.Content.ReadAsStringAsync().Result;
+    }
+}
