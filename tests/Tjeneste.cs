@@ -42,7 +42,7 @@ namespace TimeBreak.Tests
             Kontroller = new TidsKontroller(Db, tikkMs, Port, klientIntervall ?? TimeSpan.FromHours(1), TimeSpan.FromSeconds(2),
                 bruker => { lock (Hendelser) Hendelser.Add("logoff " + bruker); },
                 bruker => { lock (Hendelser) Hendelser.Add("lock " + bruker); },
-                melding => System.IO.File.AppendAllText("/tmp/tb.log", melding + "\n"));
+                melding => { });
             _klient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
         }
 
