@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using Common;
 using TidsKontrollMainFunctions;
 using Xunit;
@@ -73,6 +74,39 @@ namespace TimeBreak.Tests
                 foreach (var cookie in satt.SelectMany(c => c.Split(',')).Select(c => c.Split(';')[0].Split(new[] { '=' }, 2)).Where(c => c.Length == 2))
                     _cookies[cookie[0].Trim()] = cookie[1];
             return svar;
+        }
+
+        /// <summary>
+        /// Presses a button in the page's form number skjemaNr, as a browser posts it: the form's
+        /// inputs and the selected options, with the given changes, and the button itself.
+        /// </summary>
+        public HttpResponseMessage Trykk(string side, string sti, int skjemaNr, string knapp, params (string, string)[] endringer)
+        {
+            var skjema = Regex.Matches(side, "<form.*?</form>", RegexOptions.Singleline)[skjemaNr].Value;
+            var felt = new Dictionary<string, string>();
+            foreach (Match input in Regex.Matches(skjema, "<input ([^>]*)>"))
+            {
+                var navn = _attributt(input.Value, "name");
+                if (navn != null && _attributt(input.Value, "type") != "submit")
+                    felt[navn] = _attributt(input.Value, "value") ?? "";
+            }
+            foreach (Match select in Regex.Matches(skjema, "<select name=\"([^\"]*)\">(.*?)</select>", RegexOptions.Singleline))
+            {
+                var valg = Regex.Matches(select.Groups[2].Value, "<option value=\"([^\"]*)\"( selected)?").Cast<Match>();
+                var valgt = valg.FirstOrDefault(o => o.Groups[2].Success) ?? valg.FirstOrDefault();
+                if (valgt != null)
+                    felt[select.Groups[1].Value] = WebUtility.HtmlDecode(valgt.Groups[1].Value);
+            }
+            foreach (var (navn, verdi) in endringer)
+                felt[navn] = verdi;
+            felt[knapp] = "x";
+            return Post(sti, felt);
+        }
+
+        private static string _attributt(string tag, string navn)
+        {
+            var m = Regex.Match(tag, "\\b" + navn + "=\"([^\"]*)\"");
+            return m.Success ? WebUtility.HtmlDecode(m.Groups[1].Value) : null;
         }
 
         public string Url(string sti) => "http://localhost:" + Port + sti;

@@ -177,15 +177,17 @@ namespace InternalCommunications
             // Slettet advarsel: alle senere advarsler flyttes ett trinn ned, så indeksene fortsatt
             // er sammenhengende fra 0. Deretter fjernes den siste plassen. Hvis 0, 1 og 2 finnes
             // og 1 slettes, kopieres 2 til 1, og 2 fjernes. Leserne stopper ved første manglende
-            // indeks, så et hull ville skjult resten. Lyden blir ikke flyttet, bare tid og tekst.
+            // indeks, så et hull ville skjult resten. Lyden flyttes sammen med tid og tekst.
             while (postDict.ContainsKey(String.Format("advarseltid_{0}_{1}", brukernr, advarselIndex + 1)))
             {
                postDict[String.Format("advarseltid_{0}_{1}", brukernr, advarselIndex)] = postDict[String.Format("advarseltid_{0}_{1}", brukernr, advarselIndex + 1)];
                postDict[String.Format("advarseltekst_{0}_{1}", brukernr, advarselIndex)] = postDict[String.Format("advarseltekst_{0}_{1}", brukernr, advarselIndex + 1)];
+               postDict[String.Format("advarsellyd_{0}_{1}", brukernr, advarselIndex)] = postDict[String.Format("advarsellyd_{0}_{1}", brukernr, advarselIndex + 1)];
                advarselIndex++;
             }
             postDict.Remove(String.Format("advarseltid_{0}_{1}", brukernr, advarselIndex));
             postDict.Remove(String.Format("advarseltekst_{0}_{1}", brukernr, advarselIndex));
+            postDict.Remove(String.Format("advarsellyd_{0}_{1}", brukernr, advarselIndex));
          }
 
          if (postDict.Keys.FirstOrDefault(k => k.StartsWith("leggTilKategori_")) is string leggTilKategoriStr)
