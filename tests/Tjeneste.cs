@@ -15,18 +15,13 @@ namespace TimeBreak.Tests
 {
     /// <summary>
     /// The service's servers joined by TidsKontroller on a free local port and a temporary
-    /// database, which is also the service's own (DBCommunicationsSingleton), and a browser that
-    /// keeps cookies and follows no redirects.
+    /// database, which is also the service's own (DBCommunicationsSingleton).
     /// </summary>
-    class Tjeneste
+    class Tjeneste : Nettleser
     {
-        public const string Passord = "hemmelig";
         public readonly IDBCommunication2 Db = TestDb.New();
-        public readonly int Port = LedigPort();
         public readonly List<string> Hendelser = new List<string>();
         public readonly TidsKontroller Kontroller;
-        private readonly HttpClient _klient;
-        private readonly Dictionary<string, string> _cookies = new Dictionary<string, string>();
 
         static Tjeneste()
         {
@@ -35,6 +30,7 @@ namespace TimeBreak.Tests
         }
 
         public Tjeneste(string passord = Passord, Action<IDBCommunication2> oppsett = null, double tikkMs = 5000, TimeSpan? klientIntervall = null)
+            : base(LedigPort())
         {
             if (passord != null)
                 Db.PerformActionOnSettings(s => s.SettHashedPassord(PassordHashing.LagHash(passord)));
@@ -44,7 +40,6 @@ namespace TimeBreak.Tests
                 bruker => { lock (Hendelser) Hendelser.Add("logoff " + bruker); },
                 bruker => { lock (Hendelser) Hendelser.Add("lock " + bruker); },
                 melding => { });
-            _klient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
         }
 
         public static int LedigPort()
@@ -54,6 +49,22 @@ namespace TimeBreak.Tests
             int port = ((IPEndPoint)l.LocalEndpoint).Port;
             l.Stop();
             return port;
+        }
+
+        public new Tjeneste LoggInn() => (Tjeneste)base.LoggInn();
+    }
+
+    /// <summary>A browser on the service at a local port: it keeps cookies and follows no redirects.</summary>
+    class Nettleser
+    {
+        public const string Passord = "hemmelig";
+        public readonly int Port;
+        private readonly HttpClient _klient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false });
+        private readonly Dictionary<string, string> _cookies = new Dictionary<string, string>();
+
+        public Nettleser(int port)
+        {
+            Port = port;
         }
 
         public HttpResponseMessage Get(string sti) => _send(new HttpRequestMessage(HttpMethod.Get, Url(sti)));
@@ -111,7 +122,7 @@ namespace TimeBreak.Tests
 
         public string Url(string sti) => "http://localhost:" + Port + sti;
 
-        public Tjeneste LoggInn()
+        public Nettleser LoggInn()
         {
             var svar = Post("/", ("Passord", Passord));
             Assert.Equal(HttpStatusCode.Found, svar.StatusCode);
