@@ -86,7 +86,7 @@ namespace TimeBreakControlPanel
 			// handed over through the dispatcher because the window belongs to the UI thread.
 			Thread t = new Thread(new ThreadStart(delegate
 				{
-					List<string> otherHosts = (from s in new ListNetworkComputers.NetworkBrowser().getNetworkComputers().Cast<string>()
+					List<string> otherHosts = (from s in InternalCommunications.NetworkFunctions.NetworkComputers()
 					                           where s.Equals(Environment.MachineName, StringComparison.InvariantCultureIgnoreCase) == false
 					                           select s).ToList();
 					// Computers already in the list are dropped, compared case-insensitively like
@@ -214,7 +214,7 @@ namespace TimeBreakControlPanel
 						SkipIfEarlierException = false,
 						ErrorMessageOnException = e => "Error: Could not update computer list: " + _lagExceptionMessageMedInnerException(e),
 						TaskAction = () => Common.DBCommunicationsSingleton.DbComm.PerformActionOnSettings(
-							s => s.SettOtherHosts(_settings.Hosts.Select(h => new Common.Settings.Host(h.Hostname, h.PortNr, Common.Settings.HostStatus.DONT_KNOW))))
+							s => s.SettOtherHosts(_settings.Hosts.Select(h => new Common.Settings.Host(h.Hostname, h.PortNr, Common.Settings.HostStatus.Unknown))))
 					}
 				);
 			}

@@ -9,7 +9,7 @@ namespace TimeBreakControlPanel.OtherHostsSettings
    {
      
       /// <summary>
-      /// NotSetForRemoteControl shows green like Ok, while UnexpectedError, NoConnection and
+      /// ConnectionRefused shows green like Ok, while ParseError, NoConnection and
       /// unlisted values show red. The value must be a HostStatus, or the cast throws.
       /// </summary>
       public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -19,15 +19,15 @@ namespace TimeBreakControlPanel.OtherHostsSettings
          {
             case HostStatus.Ok:
                return Brushes.Green;
-            case HostStatus.NotSetForRemoteControl:
+            case HostStatus.ConnectionRefused:
                return Brushes.Green;
-            case HostStatus.UnexpectedError:
+            case HostStatus.ParseError:
                return Brushes.Red;
-            case HostStatus.WrongPassword:
+            case HostStatus.PasswordError:
                return Brushes.Orange;
             case HostStatus.NoConnection:
                return Brushes.Red;
-            case HostStatus.Waiting:
+            case HostStatus.Unknown:
                return Brushes.Black;
             default:
                return Brushes.Red;

@@ -8,7 +8,7 @@ namespace TimeBreakControlPanel.OtherHostsSettings
    {
      
       /// <summary>
-      /// NotSetForRemoteControl reads "Ok", and UnexpectedError and unlisted values read "No
+      /// ConnectionRefused reads "Ok", and ParseError and unlisted values read "No
       /// connection", matching the colour converter.
       /// </summary>
       public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
@@ -18,15 +18,15 @@ namespace TimeBreakControlPanel.OtherHostsSettings
          {
             case HostStatus.Ok:
                return "Ok";
-            case HostStatus.NotSetForRemoteControl:
+            case HostStatus.ConnectionRefused:
                return "Ok";
             case HostStatus.NoConnection:
                return "No connection";
-            case HostStatus.WrongPassword:
+            case HostStatus.PasswordError:
                return "Password error";
-            case HostStatus.UnexpectedError:
+            case HostStatus.ParseError:
                return "No connection";
-            case HostStatus.Waiting:
+            case HostStatus.Unknown:
                return "Waiting...";
             default:
                return "No connection";

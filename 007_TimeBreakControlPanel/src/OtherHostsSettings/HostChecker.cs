@@ -105,11 +105,11 @@ namespace TimeBreakControlPanel.OtherHostsSettings
             }
             catch ( CryptographicException ) // Passord
             {
-               host.Status = HostStatus.WrongPassword;
+               host.Status = HostStatus.PasswordError;
             }
             catch ( NoConnectionException ) // Ikke knyttet til nettverk
             {
-               host.Status = HostStatus.NotSetForRemoteControl;
+               host.Status = HostStatus.ConnectionRefused;
             }
             catch ( FormatException ) // Bad IP address
             {
@@ -117,7 +117,7 @@ namespace TimeBreakControlPanel.OtherHostsSettings
             }
             catch ( System.Exception ) // Ingen kontakt
             {
-               host.Status = HostStatus.UnexpectedError;
+               host.Status = HostStatus.ParseError;
             }
          }
       }
