@@ -45,9 +45,11 @@ namespace TimeBreak.Tests
         }
 
         [Fact]
-        public void Admin_page_redirects_to_the_rules_without_users()
+        public void Admin_page_serves_the_favicon_without_login_and_redirects_to_the_rules_without_users()
         {
-            var svar = new Tjeneste().LoggInn().Get("/");
+            var tjeneste = new Tjeneste();
+            Assert.Equal(HttpStatusCode.OK, tjeneste.Get("/favicon.ico").StatusCode);
+            var svar = tjeneste.LoggInn().Get("/");
             Assert.Equal(HttpStatusCode.Found, svar.StatusCode);
             Assert.EndsWith("rules", svar.Headers.Location.ToString());
         }

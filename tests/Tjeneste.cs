@@ -20,7 +20,6 @@ namespace TimeBreak.Tests
     class Tjeneste : Nettleser
     {
         public readonly IDBCommunication2 Db = TestDb.New();
-        public readonly List<string> Hendelser = new List<string>();
         public readonly TidsKontroller Kontroller;
 
         static Tjeneste()
@@ -29,17 +28,16 @@ namespace TimeBreak.Tests
             AppDomain.CurrentDomain.SetData(".appVPath", "/");
         }
 
-        public Tjeneste(string passord = Passord, Action<IDBCommunication2> oppsett = null, double tikkMs = 5000, TimeSpan? klientIntervall = null)
+        public Tjeneste(string passord = Passord, Action<IDBCommunication2> oppsett = null, TimeSpan? klientIntervall = null)
             : base(LedigPort())
         {
             if (passord != null)
                 Db.PerformActionOnSettings(s => s.SettHashedPassord(PassordHashing.LagHash(passord)));
             oppsett?.Invoke(Db);
             DBCommunicationsSingleton.DbComm = Db;
-            Kontroller = new TidsKontroller(Db, tikkMs, Port, klientIntervall ?? TimeSpan.FromHours(1), TimeSpan.FromSeconds(2),
-                bruker => { lock (Hendelser) Hendelser.Add("logoff " + bruker); },
-                bruker => { lock (Hendelser) Hendelser.Add("lock " + bruker); },
-                melding => { });
+            // Ticks are left to TrackingTests: here they come an hour apart.
+            Kontroller = new TidsKontroller(Db, 3600000, Port, klientIntervall ?? TimeSpan.FromHours(1), TimeSpan.FromSeconds(2),
+                bruker => { }, bruker => { }, melding => { });
         }
 
         public static int LedigPort()

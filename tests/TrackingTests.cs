@@ -100,7 +100,7 @@ namespace TimeBreak.Tests
                     regel.BonusTidSekunder = 600;
                 });
                 db.PerformActionOnTilstand(t => t.LeggTilKryss("kari", "lekser", 1));
-            }, tikkMs: 3600000);
+            });
             tjeneste.Kontroller.ByttBruker("kari");
 
             var linjer = _status(tjeneste, "kari").Split(new[] { Environment.NewLine }, StringSplitOptions.None);
