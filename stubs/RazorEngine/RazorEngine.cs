@@ -60,7 +60,7 @@ namespace RazorEngine.Templating
         {
             var host = new RazorEngineHost(new CSharpRazorCodeLanguage())
             {
-                DefaultBaseClass = "RazorEngine.Templating.TemplateBase<" + _typeName(modelType) + ">",
+                DefaultBaseClass = "RazorEngine.Templating.TemplateBase<" + modelType.FullName.Replace('+', '.') + ">",
                 DefaultClassName = "CompiledTemplate",
                 DefaultNamespace = "RazorEngine.Compiled",
             };
@@ -83,14 +83,6 @@ namespace RazorEngine.Templating
                 throw new InvalidOperationException("Template compile error: " +
                     string.Join("; ", compiled.Errors.Cast<CompilerError>().Where(e => !e.IsWarning).Select(e => e.ErrorText)));
             return compiled.CompiledAssembly.GetType("RazorEngine.Compiled.CompiledTemplate");
-        }
-
-        private static string _typeName(Type t)
-        {
-            if (!t.IsGenericType)
-                return t.FullName.Replace('+', '.');
-            var name = t.GetGenericTypeDefinition().FullName;
-            return name.Substring(0, name.IndexOf('`')).Replace('+', '.') + "<" + string.Join(",", t.GetGenericArguments().Select(_typeName)) + ">";
         }
     }
 
