@@ -65,6 +65,7 @@ namespace TimeBreak.Tests
             Assert.Contains("name=\"antallkryss_1_0\" value=\"1\"", side);
             Assert.Contains(DateTime.Now.ToString("yyyy-MM-dd"), side);
             Assert.Contains("<option value=\"Regular\" selected=\"selected\">", side);
+            Assert.Matches("class=\"selected\">\\s*<input type=\"hidden\" name=\"b\" value=\"1\"", tjeneste.Post("/", ("b", "1")).Tekst());
 
             var lagre = tjeneste.Post("/", ("b", "1"), ("normaltid_1", "0:45:00"), ("bonustid_1", "0:10"),
                 ("status_1", "Blocked"), ("antallkryss_1_0", "4"), ("a", "Save"));
@@ -89,6 +90,8 @@ namespace TimeBreak.Tests
             var dato = DateTime.Now.Date.AddDays(2);
             var datoTekst = dato.ToString("yyyy-MM-dd");
             Func<double> ekstratid = () => tjeneste.Db.GetNonPersistableTilstand().TilgjengeligEkstratidSekunder("kari", dato);
+            var olaValgt = tjeneste.Post("/adj", ("b", "1"), ("datoFormatert", datoTekst), ("funksjon", "add"), ("tid_1", "mye"), ("a", "LeggTilEkstraTid"));
+            Assert.Matches("class=\"selected\">\\s*<h2>ola</h2>", olaValgt.Tekst());
 
             Assert.Equal(HttpStatusCode.Found, tjeneste.Post("/adj", ("b", "0"), ("datoFormatert", datoTekst), ("funksjon", "add"), ("tid_0", "1:30"), ("a", "LeggTilEkstraTid")).StatusCode);
             Assert.Equal(5400, ekstratid());

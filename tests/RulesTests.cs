@@ -73,6 +73,8 @@ namespace TimeBreak.Tests
             Assert.DoesNotContain("tillat_tid_fra_0_Monday_1", slettet);
 
             tjeneste.Trykk(slettet, "/rules", 1, "kopier_intervaller_0_Monday");
+            var feil = tjeneste.Trykk(slettet, "/rules", 1, "kopier_intervaller_0_Monday", ("tillat_tid_fra_0_Monday_0", "11:00")).Tekst();
+            Assert.Contains("name=\"tillat_tid_fra_0_Monday_0\" value=\"11:00\" class=\"error\"", feil);
             foreach (DayOfWeek dag in Enum.GetValues(typeof(DayOfWeek)))
                 Assert.Equal(new[] { Tuple.Create(TimeSpan.FromHours(9), TimeSpan.FromHours(10)) }, Regler(tjeneste).HentTillatteTider("kari", dag));
         }

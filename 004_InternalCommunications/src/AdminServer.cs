@@ -229,7 +229,7 @@ namespace InternalCommunications {
         private string _valgtBruker(IRegelSett regelsett, IDictionary<string, string> postDict) {
 			if(postDict.ContainsKey("b")) {
 				string brukerNrString = postDict["b"];
-                if (brukerNrString != null && regelsett.Brukere.Contains(brukerNrString, StringComparer.CurrentCultureIgnoreCase)) {
+                if (brukerNrString != null && regelsett.Brukere.Select((navn, nr) => nr.ToString()).Contains(brukerNrString)) {
                     return brukerNrString;
                 }
             }
@@ -263,7 +263,8 @@ namespace InternalCommunications {
 
         private string _lagAdminForm(IRegelSett regelsett, ITilstand tilstand, string bruker) {
 			Stream formStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InternalCommunications.Resources.AdminForm.cshtml");
-			string formTemplate = new StreamReader(formStream).ReadToEnd();
+			using var formReader = new StreamReader(formStream);
+			string formTemplate = formReader.ReadToEnd();
 
 			Dictionary<int, BrukerInfo> brukere = new Dictionary<int, BrukerInfo>();
 			int i = 0;
@@ -296,7 +297,8 @@ namespace InternalCommunications {
 
 		void _lastInnHeaderTemplate() {
 			Stream headerStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InternalCommunications.Resources.Header.cshtml");
-			string headerTemplate = new StreamReader(headerStream).ReadToEnd();
+			using var headerReader = new StreamReader(headerStream);
+			string headerTemplate = headerReader.ReadToEnd();
 
 			Engine.Razor.RunCompile(headerTemplate, "Header.cshtml", typeof(int), 1);
 		}

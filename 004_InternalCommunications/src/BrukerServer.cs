@@ -139,7 +139,10 @@ namespace InternalCommunications
         private IEnumerable<AdvarselInfo> _fjernUaktuelleAdvarsler(
             IEnumerable<AdvarselInfo> advarsler, double sekunderIgjen)
         {
-            _alleredeVisteAdvarslerDenneSesjonen.RemoveAll(info => info.SekunderIgjen < sekunderIgjen);
+            lock (_lock)
+            {
+                _alleredeVisteAdvarslerDenneSesjonen.RemoveAll(info => info.SekunderIgjen < sekunderIgjen);
+            }
             return advarsler.Where(adv => adv.SekunderIgjen >= sekunderIgjen);
         }
 

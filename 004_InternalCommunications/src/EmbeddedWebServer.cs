@@ -37,7 +37,7 @@ namespace InternalCommunications
             try
             {
                 string filnavn = ctx.Request.Url.LocalPath;
-                var stream = Assembly.Load(_nameSpace).GetManifestResourceStream(_nameSpace + filnavn.Replace('/', '.'));
+                using var stream = Assembly.Load(_nameSpace).GetManifestResourceStream(_nameSpace + filnavn.Replace('/', '.'));
                 if (stream == null)
                 {
                     Return404(ctx, "404 Not Found");

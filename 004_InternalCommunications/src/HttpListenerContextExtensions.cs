@@ -41,10 +41,16 @@ namespace InternalCommunications
 
         public static void ReturnImage(this HttpListenerContext ctx, Stream imageStream)
         {
-            byte[] bytes = _readAll(imageStream);
-            ctx.Response.ContentLength64 = bytes.Length;
-            ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            ctx.Response.Close();
+            try
+            {
+                byte[] bytes = _readAll(imageStream);
+                ctx.Response.ContentLength64 = bytes.Length;
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            finally
+            {
+                ctx.Response.Close();
+            }
         }
 
         private static byte[] _readAll(Stream stream)

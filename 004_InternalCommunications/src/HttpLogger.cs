@@ -31,7 +31,7 @@ namespace InternalCommunications
             return
                 "<html><head><title>Logs</title>" +
                 "</head>" +
-                "</body>";
+                "<body>";
         }
 
         private string _makeTable()
@@ -47,8 +47,9 @@ namespace InternalCommunications
         private string _makeTableBody()
         {
             string body = "";
-            foreach (var element in _messages)
-                body += _makeTableElement(element);
+            lock (_lock)
+                foreach (var element in _messages)
+                    body += _makeTableElement(element);
             return body;
         }
 

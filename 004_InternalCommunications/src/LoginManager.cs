@@ -148,7 +148,7 @@ namespace InternalCommunications
 
         private string _lagPassordForm(bool passordOppgitt, int pageNr)
         {
-            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InternalCommunications.Resources.LoginForm.cshtml");
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InternalCommunications.Resources.LoginForm.cshtml");
             string data = new StreamReader(stream).ReadToEnd();
             var viewBagPassword = new Modell(){FeilPassord = passordOppgitt, PageNr = -pageNr};
             _lastInnHeaderTemplate();
@@ -158,7 +158,7 @@ namespace InternalCommunications
 
         private void _lastInnHeaderTemplate()
         {
-            var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InternalCommunications.Resources.Header.cshtml");
+            using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InternalCommunications.Resources.Header.cshtml");
             string data = new StreamReader(stream).ReadToEnd();
             // Last inn headeren som et template for at partiell rendring i passordskjemaet skal funke
             string encodedHtml = Engine.Razor.RunCompile(data, "Header.cshtml", typeof(int), 1);

@@ -37,7 +37,8 @@ namespace InternalCommunications
         {
             ThreadPool.QueueUserWorkItem(o =>
             {
-                var cache = _getComputers();
+                var cache = new List<String>();
+                try { cache = _getComputers(); } catch (Exception) { } // Uten domene eller nettverk: ingen maskiner
                 lock (_lock)
                 {
                     _cache = cache;
@@ -49,11 +50,13 @@ namespace InternalCommunications
         private static List<String> _getComputers()
         {
             List<String> computers = new List<string>();
-            DirectoryEntry root = new DirectoryEntry("WinNT:");
-            foreach (DirectoryEntry domains in root.Children)
-                foreach (DirectoryEntry c in domains.Children)
-                    if (c.Name != "Schema")
-                        computers.Add(c.Name);
+            using (DirectoryEntry root = new DirectoryEntry("WinNT:"))
+                foreach (DirectoryEntry domains in root.Children)
+                    using (domains)
+                        foreach (DirectoryEntry c in domains.Children)
+                            using (c)
+                                if (c.Name != "Schema")
+                                    computers.Add(c.Name);
             return computers;
         }
     }

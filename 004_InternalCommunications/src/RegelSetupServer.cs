@@ -501,9 +501,10 @@ namespace InternalCommunications
       private Action<IMutableRegelSett> _lagKopierIntervallerAction(IDictionary<string, string> postDict, string brukernavn, string brukernr, List<string> errors)
       {
          // Intervallene for den valgte dagen tolkes fra skjemaet og legges på alle syv dager. Feil
-         // i tolkingen havner i errors, men handlingen returneres likevel.
+         // i tolkingen havner i errors, og da returneres ingen handling.
          var dag = (DayOfWeek)Enum.Parse(typeof(DayOfWeek), _finnKopierIntervallerDag(postDict, brukernr));
          var verdierSomSkalKopieres = this._lesTillatteTiderDag(postDict, brukernr, dag, errors);
+         if (errors.Any()) return null;
 
          return t =>
          {
@@ -631,8 +632,8 @@ namespace InternalCommunications
          if (postDict.ContainsKey("b"))
          {
             var tmp = postDict["b"];
-            // Her sammenlignes "b" med brukernavn, men andre steder brukes "b" som indeks.
-            if (tmp != null && regelsett.Brukere.Contains(tmp, StringComparer.CurrentCultureIgnoreCase))
+            // "b" er en indeks i Brukere, som ellers på siden.
+            if (tmp != null && regelsett.Brukere.Select((navn, nr) => nr.ToString()).Contains(tmp))
             {
                return tmp;
             }
@@ -804,7 +805,8 @@ namespace InternalCommunications
       {
          var assembly = Assembly.GetExecutingAssembly();
          var formStream = assembly.GetManifestResourceStream("InternalCommunications.Resources.RegelSetupForm.cshtml");
-         var regelsetupForm = new StreamReader(formStream).ReadToEnd();
+         using var formReader = new StreamReader(formStream);
+         var regelsetupForm = formReader.ReadToEnd();
 
          var brukere = new Dictionary<int, BrukerInfo>();
          int i = 0;
@@ -819,9 +821,8 @@ namespace InternalCommunications
             catch (Exception)
             {
                brukere[i] = this._lesFraDatabase(regelsett, b);
-               // Tilstanden til editoren hentes fra nøklene for den valgte brukeren, ikke for
-               // brukeren i løkken.
-               brukere[i].VisRedigerTillatteTiderPrDag = _alleDagerList.ToDictionary(d => d.ToString(), d => givenValues.ContainsKey($"vis_rediger_intervaller_{bruker}_{d}"));
+               // Tilstanden til editoren hentes fra nøklene for brukeren i løkken.
+               brukere[i].VisRedigerTillatteTiderPrDag = _alleDagerList.ToDictionary(d => d.ToString(), d => givenValues.ContainsKey($"vis_rediger_intervaller_{i}_{d}"));
             }
             i++;
          }
@@ -852,7 +853,8 @@ namespace InternalCommunications
       {
          var assembly = Assembly.GetExecutingAssembly();
          var formStream = assembly.GetManifestResourceStream("InternalCommunications.Resources.Header.cshtml");
-         var headerTemplate = new StreamReader(formStream).ReadToEnd();
+         using var headerReader = new StreamReader(formStream);
+         var headerTemplate = headerReader.ReadToEnd();
 
          Engine.Razor.RunCompile(headerTemplate, "Header.cshtml", typeof(int), 1);
       }

@@ -62,9 +62,11 @@ namespace InternalCommunications
         private string _lagForm(Modell model)
         {
             var assembly = Assembly.GetExecutingAssembly();
-            string header = new StreamReader(assembly.GetManifestResourceStream("InternalCommunications.Resources.Header.cshtml")).ReadToEnd();
+            using var headerReader = new StreamReader(assembly.GetManifestResourceStream("InternalCommunications.Resources.Header.cshtml"));
+            string header = headerReader.ReadToEnd();
             Engine.Razor.RunCompile(header, "Header.cshtml", typeof(int), 4);
-            string form = new StreamReader(assembly.GetManifestResourceStream("InternalCommunications.Resources.RegisterForm.cshtml")).ReadToEnd();
+            using var formReader = new StreamReader(assembly.GetManifestResourceStream("InternalCommunications.Resources.RegisterForm.cshtml"));
+            string form = formReader.ReadToEnd();
             return Engine.Razor.RunCompile(form, "RegisterForm", typeof(Modell), model);
         }
     }

@@ -79,12 +79,14 @@ namespace InternalCommunications {
 		}
 		
 		protected void ReturnImage(HttpListenerContext ctx, Stream imageStream) {
-			byte[] buffer = _readAll(imageStream);
+			try {
+				byte[] buffer = _readAll(imageStream);
 
-			ctx.Response.ContentLength64 = buffer.Length;
-			ctx.Response.OutputStream.Write(buffer, 0, buffer.Length);
-
-			ctx.Response.Close();
+				ctx.Response.ContentLength64 = buffer.Length;
+				ctx.Response.OutputStream.Write(buffer, 0, buffer.Length);
+			} finally {
+				ctx.Response.Close();
+			}
 		}
 
 		/// <summary>
