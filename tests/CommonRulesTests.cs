@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Common;
 using Common.Hjelpefunksjoner;
 using Common.Regler;
@@ -78,6 +80,33 @@ namespace TimeBreak.Tests
             db.PerformActionOnRegelSett(r => r.SettTillattTid("kari", Idag, new[] { Tuple.Create(TimeSpan.Zero, TimeSpan.FromHours(24)) }));
             var forventet = (TimeSpan.FromHours(24) - DateTime.Now.TimeOfDay).TotalSeconds + 7200;
             Assert.InRange(regler.SekunderIgjenAvTillattTid("kari"), forventet - 5, forventet + 5);
+        }
+
+        [Fact]
+        public void Bonus_time_limited_to_the_allowed_hours_is_capped_by_what_is_left_of_them()
+        {
+            var db = _medBruker(600);
+            db.PerformActionOnRegelSett(r =>
+            {
+                r.SettTillattTid("kari", Idag, new[] { Tuple.Create(TimeSpan.Zero, TimeSpan.FromHours(24)) });
+                r.SettTillattTid("kari", (DayOfWeek)(((int)Idag + 1) % 7), Enumerable.Empty<Tuple<TimeSpan, TimeSpan>>());
+                r.SettTillattTidBonusTidBareTilTillatteTider("kari", true);
+            });
+            db.PerformActionOnTilstand(t => t.VeksleInnKryss("kari", new Dictionary<string, int>(), 2 * 86400));
+
+            var igjenAvDagen = (TimeSpan.FromHours(24) - DateTime.Now.TimeOfDay).TotalSeconds;
+            Assert.InRange(db.GetNonPersistableTilstand().TotaltTillattTidSomKanBrukesNaa(db.GetNonPersistableRegelSett(), "kari"), igjenAvDagen - 5, igjenAvDagen + 5);
+        }
+
+        [Fact]
+        public void The_user_list_can_be_read_while_another_thread_adds_users()
+        {
+            var db = _medBruker(600);
+            var regler = db.GetNonPersistableRegelSett();
+            var legger = Task.Run(() => { for (int i = 0; i < 10; i++) db.PerformActionOnRegelSett(r => { for (int j = 0; j < 50; j++) r.LeggTilBruker($"bruker{i}_{j}"); }); });
+            while (!legger.IsCompleted)
+                Assert.DoesNotContain("per", regler.Brukere);
+            legger.Wait();
         }
 
         [Fact]

@@ -76,8 +76,8 @@ namespace Common
 		/// </summary>
 		internal void OppdaterFraAnnetOversiktObjekt(NormaltidBrukOversikt annetOversiktObjekt)
 		{
-			if (annetOversiktObjekt.BruktTid > BruktTid)
-				lock (_lock)
+			lock (_lock)
+				if (annetOversiktObjekt.BruktTid > BruktTid)
 					_bruktTid = annetOversiktObjekt.BruktTid;
 		}
 	}

@@ -123,13 +123,16 @@ namespace Common
             if (!Equals(nonPerstistanceObjekt, default(T))) 
                 return nonPerstistanceObjekt;
 
-            _checkIfDatabaseAndTableExist();
-            using (var con = CreateConnection())
+            lock (_lock)
             {
-                con.Open();
-                _hentObjekt(con, objektFunksjoner);
-                con.Close();
-                return objektFunksjoner.GetNonPersistableObjekt();
+                _checkIfDatabaseAndTableExist();
+                using (var con = CreateConnection())
+                {
+                    con.Open();
+                    _hentObjekt(con, objektFunksjoner);
+                    con.Close();
+                    return objektFunksjoner.GetNonPersistableObjekt();
+                }
             }
         }
 
@@ -266,7 +269,7 @@ namespace Common
                         "Id INT NOT NULL, " +
                         "Data TEXT NOT NULL" +
                         ")";
-            var cmd = CreateCommand(sql, con);
+            using var cmd = CreateCommand(sql, con);
             cmd.ExecuteNonQuery();
         }
     }

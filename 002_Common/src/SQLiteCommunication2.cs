@@ -40,7 +40,7 @@ namespace Common
 
         /// <summary>
         /// Any row in sqlite_master with this name counts, including an index or view of the same
-        /// name. Query errors are reported as a missing table.
+        /// name. Query errors are passed on.
         /// </summary>
         public override bool CheckTableExists(string tableName)
         {
@@ -68,7 +68,7 @@ namespace Common
                     catch (System.Exception)
                     {
                         connection.Close();
-                        return false;
+                        throw;
                     }
                 }
             }

@@ -285,20 +285,20 @@ namespace Common.Bokholderi
 
     /// <summary>
     /// Caps the total for a date at 24 hours, e.g. 20 h already plus 6 h asked gives 4 h added. The
-    /// cap is read before the lock is taken, and the seconds are truncated to int.
+    /// cap is read under the same lock as the booking, and the seconds are truncated to int.
     /// </summary>
     public void LeggTilEkstratid(string bruker, DateTime dato, double sekunderSomLeggesTil)
     {
-      var etg = TilgjengeligEkstratidSekunder(bruker);
-      double allerede = 0;
-      if (etg.ContainsKey(dato))
-      {
-        allerede = etg[dato];
-      }
-      if (allerede + sekunderSomLeggesTil > 24*3600) sekunderSomLeggesTil = 24*3600 - allerede;
-
       lock (_lock)
       {
+        var etg = TilgjengeligEkstratidSekunder(bruker);
+        double allerede = 0;
+        if (etg.ContainsKey(dato))
+        {
+          allerede = etg[dato];
+        }
+        if (allerede + sekunderSomLeggesTil > 24*3600) sekunderSomLeggesTil = 24*3600 - allerede;
+
         var et = Ekstratid.LagNy(dato, (int) sekunderSomLeggesTil);
         MaskinOversikter[_denneMaskinen].LeggTilEkstratid(bruker, et);
       }

@@ -33,9 +33,9 @@ namespace Common.Hjelpefunksjoner
                 return;
             }
 
-            double tidigListe = tilstand.TilgjengligNormalTidIDag(regelsett, bruker);
+            double tidigListe = Math.Max(0, tilstand.TilgjengligNormalTidIDag(regelsett, bruker));
             // If less remains, only what is left is booked, e.g. 120 s used with 90 s left books
-            // 90 s and passes 30 s on.
+            // 90 s and passes 30 s on; an overdrawn day books nothing and passes it all on.
             if(tidigListe >= sekunderSomSkalBrukes)
             {
                 gjenvaerendeTid = 0;
@@ -127,7 +127,7 @@ namespace Common.Hjelpefunksjoner
             double bonusTidIgjen = _totaltTilgjengeligBonustid(tilstand, regler, bruker);
             // Only when bonus time is limited to allowed hours is the sum capped; example: 3600 s
             // in the window and 600 s normal time gives at most 3000 s of bonus time.
-            if(regler.BonusTidBareTilTillatteTider(bruker) && bonusTidIgjen + tidIgjenDag < tidIgjenTillattTid) // det er kun i dette tilfellet at vi begrenser hvor mye bonustid som er tilgjengelig, da det ellers bare venter på at reglene tillater det
+            if(regler.BonusTidBareTilTillatteTider(bruker) && bonusTidIgjen + tidIgjenDag > tidIgjenTillattTid) // det er kun i dette tilfellet at vi begrenser hvor mye bonustid som er tilgjengelig, da det ellers bare venter på at reglene tillater det
             {
                 bonusTidIgjen = tidIgjenTillattTid - tidIgjenDag;                
             }

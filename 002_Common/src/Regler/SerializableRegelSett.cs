@@ -102,8 +102,7 @@ namespace Common.Regler
         }
 
         /// <summary>
-        /// Lists only active users. The Where is lazy and is evaluated after the lock is released,
-        /// so enumerating it can race with writers.
+        /// Lists only active users, as a copy taken under the lock.
         /// </summary>
         public IEnumerable<string> Brukere
         {
@@ -111,7 +110,7 @@ namespace Common.Regler
             {
                 lock (_lock)
                 {
-                    return _regler.Keys.Where(b => _regler[b].Active);
+                    return _regler.Keys.Where(b => _regler[b].Active).ToList();
                 }
             }
         }

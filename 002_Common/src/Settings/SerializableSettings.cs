@@ -63,9 +63,12 @@ namespace Common.Settings
         /// </summary>
         public void SettOtherHosts(IEnumerable<Host> hosts)
         {
-            _timeOfLastManualEditOrMerge = DateTime.Now;
-            _hosts = new List<Host>(hosts);
-            _hosts.Add(new Host(Environment.MachineName, PortNr.GetCurrentPortNr(), HostStatus.Ok));
+            lock (_lock)
+            {
+                _timeOfLastManualEditOrMerge = DateTime.Now;
+                _hosts = new List<Host>(hosts);
+                _hosts.Add(new Host(Environment.MachineName, PortNr.GetCurrentPortNr(), HostStatus.Ok));
+            }
         }
 
         public void SettHostStatus(string hostname, HostStatus status)
@@ -77,7 +80,10 @@ namespace Common.Settings
 
         public void SettHostRejected(string hostname)
         {
-            _hosts.RemoveAll(h => _hostnameEqual(h.Hostname, hostname));
+            lock (_lock)
+            {
+                _hosts.RemoveAll(h => _hostnameEqual(h.Hostname, hostname));
+            }
         }
 
 
