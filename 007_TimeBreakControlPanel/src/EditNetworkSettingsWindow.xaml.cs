@@ -47,6 +47,7 @@ namespace TimeBreakControlPanel
 			InitializeComponent();
 			_settSettings();
 			this.DataContext = _settings;
+			Closed += (s, e) => _removeHostChecher();
 		}
 
 		private void _settSettings()
@@ -57,7 +58,8 @@ namespace TimeBreakControlPanel
 				CommonConfig.PortNr.GetCurrentPortNr(),
 				Common.DBCommunicationsSingleton.DbComm.GetNonPersistableSettings().GetOtherHosts());
 			
-			// The checker started here is stopped by _removeHostChecher on both OK and Cancel.
+			// The checker started here is stopped by _removeHostChecher on OK, Cancel and when the
+			// window is closed.
 			_addHostChecker();
 		}
 
@@ -81,6 +83,9 @@ namespace TimeBreakControlPanel
 		private void AddButton_Click(object sender, RoutedEventArgs e)
 		{
 			AddComputerWindow addCWindow = new AddComputerWindow();
+			// The names are read here, on the UI thread, since the dialog may add to the list while the
+			// browsing thread still compares with it.
+			List<string> kjenteHosts = _settings.Hosts.Select(h => h.Hostname).ToList();
 
 			// Network browsing runs on a separate thread so the dialog opens at once; the list is
 			// handed over through the dispatcher because the window belongs to the UI thread.
@@ -91,7 +96,7 @@ namespace TimeBreakControlPanel
 					                           select s).ToList();
 					// Computers already in the list are dropped, compared case-insensitively like
 					// this machine's name above.
-					otherHosts.RemoveAll(s => _settings.Hosts.Any(h => h.Hostname.Equals(s, StringComparison.InvariantCultureIgnoreCase)));
+					otherHosts.RemoveAll(s => kjenteHosts.Any(h => h.Equals(s, StringComparison.InvariantCultureIgnoreCase)));
 
 					System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
 						{

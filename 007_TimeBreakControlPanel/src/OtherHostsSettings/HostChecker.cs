@@ -29,8 +29,9 @@ namespace TimeBreakControlPanel.OtherHostsSettings
          this._passord = passord;
          this._interval = interval;
 
-         // Only hosts added after construction get the change hook. Hosts already present are
-         // polled by the timer but not rechecked when edited.
+         // Hosts already present get the change hook here, and hosts added later when they come.
+         foreach ( Host host in this._hosts )
+            host.PropertyChanged += this.Handle;
          this._hosts.CollectionChanged += new NotifyCollectionChangedEventHandler(_hosts_CollectionChanged);
 
          this._timeout = timeout;
