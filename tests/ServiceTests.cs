@@ -18,7 +18,7 @@ namespace TimeBreak.Tests
     public class ServiceTests
     {
         private static readonly string Exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../../009_TimeBreakService/src/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/TimeBreakService.exe"));
+            "../../../../TimeBreakService/bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48/TimeBreakService.exe"));
 
         private static string _vent(Func<string> hent, Func<string, bool> ferdig)
         {
