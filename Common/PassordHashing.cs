@@ -30,8 +30,8 @@ namespace Common
       // Layout is 16 salt bytes then 20 key bytes; SjekkPassord relies on these offsets and the
       // 10000 iterations.
       byte[] saltAndKey = new byte[36];
-      Array.Copy(salt, 0, saltAndKey, 0, 16);
-      Array.Copy(key, 0, saltAndKey, 16, 20);
+      Array.Copy(salt, 0, saltAndKey, 0, _saltLengde);
+      Array.Copy(key, 0, saltAndKey, _saltLengde, 20);
 
       return Convert.ToBase64String(saltAndKey);
     }
@@ -47,16 +47,16 @@ namespace Common
         byte[] saltAndKey = Convert.FromBase64String(hashedPassord);
 
         // extract salt
-        byte[] salt = new byte[16];
-        Array.Copy(saltAndKey, 0, salt, 0, 16);
+        byte[] salt = new byte[_saltLengde];
+        Array.Copy(saltAndKey, 0, salt, 0, _saltLengde);
 
         // derive a 20-byte key from the incoming password and the retrieved salt
-        Rfc2898DeriveBytes pbkdfive = new Rfc2898DeriveBytes(passord, salt, 10000);
-        byte[] key = pbkdfive.GetBytes(20);
+        Rfc2898DeriveBytes hashingAlgorithm = new Rfc2898DeriveBytes(passord, salt, 10000);
+        byte[] key = hashingAlgorithm.GetBytes(20);
 
         // compare result with stored key
         for (int i = 0; i < 20; i++)
-          if (saltAndKey[i + 16] != key[i])
+          if (saltAndKey[i + _saltLengde] != key[i])
             return false;
 
         return true;

@@ -119,9 +119,9 @@ namespace Common
         /// </summary>
         private T _getNonPersistableObjekt<T>(ObjektFunksjoner<T> objektFunksjoner)
         {
-            T nonPerstistanceObjekt = objektFunksjoner.GetNonPersistableObjekt();
-            if (!Equals(nonPerstistanceObjekt, default(T))) 
-                return nonPerstistanceObjekt;
+            T nonPersistableObjekt = objektFunksjoner.GetNonPersistableObjekt();
+            if (!Equals(nonPersistableObjekt, default(T))) 
+                return nonPersistableObjekt;
 
             lock (_lock)
             {

@@ -64,8 +64,7 @@ namespace Common.Bokholderi
     public static SerializableTilstand FromStringXML(string xml)
     {
       var ser = new DataContractSerializer(typeof (SerializableTilstand));
-      var o = ser.ReadObject(XmlReader.Create(new StringReader(xml)));
-      return (SerializableTilstand) o;
+      return (SerializableTilstand) ser.ReadObject(XmlReader.Create(new StringReader(xml)));
     }
 
     public string LagString()

@@ -33,18 +33,18 @@ namespace Common.Hjelpefunksjoner
                 return;
             }
 
-            double tidigListe = Math.Max(0, tilstand.TilgjengligNormalTidIDag(regelsett, bruker));
+            double tidIgjen = Math.Max(0, tilstand.TilgjengligNormalTidIDag(regelsett, bruker));
             // If less remains, only what is left is booked, e.g. 120 s used with 90 s left books
             // 90 s and passes 30 s on; an overdrawn day books nothing and passes it all on.
-            if(tidigListe >= sekunderSomSkalBrukes)
+            if(tidIgjen >= sekunderSomSkalBrukes)
             {
                 gjenvaerendeTid = 0;
                 tilstand.RegistrerBrukAvNormaltid(bruker, sekunderSomSkalBrukes);
             }
             else
             {
-                gjenvaerendeTid = sekunderSomSkalBrukes - tidigListe;
-                tilstand.RegistrerBrukAvNormaltid(bruker, tidigListe);
+                gjenvaerendeTid = sekunderSomSkalBrukes - tidIgjen;
+                tilstand.RegistrerBrukAvNormaltid(bruker, tidIgjen);
             }
         }
         private static void _registrerBonusTidBruk(IMutableTilstand tilstand, IRegelSett regelsett, string bruker, double bonusSekunderBrukt)

@@ -2,7 +2,6 @@ using System;
 using Common.Bokholderi;
 using System.Collections.Generic;
 using System.Linq;
-using Common.Bokholderi;
 
 namespace Common.Regler
 {

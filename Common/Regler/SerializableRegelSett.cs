@@ -54,8 +54,7 @@ namespace Common.Regler
         public static SerializableRegelSett FromStringXML(string xml)
         {
             DataContractSerializer serializer = new DataContractSerializer(typeof(SerializableRegelSett));
-            object deserialized = serializer.ReadObject(XmlReader.Create(new StringReader(xml)));
-            return (SerializableRegelSett)deserialized;
+            return (SerializableRegelSett)serializer.ReadObject(XmlReader.Create(new StringReader(xml)));
         }
 
         public string LagString()

@@ -10,7 +10,7 @@ namespace Common.Settings
 		/// Marks a host whose connection was rejected.
 		/// </summary>
 		void SettHostRejected(string hostname);
-		void SettHashedPassord(string passord);
+		void SettHashedPassord(string hashedPassord);
 		void OppdaterFraString(string annenSettingString);
 	}
 

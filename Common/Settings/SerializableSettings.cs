@@ -188,8 +188,7 @@ namespace Common.Settings
         public static SerializableSettings FromStringXML(string xml)
         {
             DataContractSerializer serializer = new DataContractSerializer(typeof(SerializableSettings));
-            object deserialized = serializer.ReadObject(XmlReader.Create(new StringReader(xml)));
-            return (SerializableSettings)deserialized;
+            return (SerializableSettings)serializer.ReadObject(XmlReader.Create(new StringReader(xml)));
         }
     }
 }
