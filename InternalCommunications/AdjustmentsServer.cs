@@ -69,7 +69,7 @@ namespace InternalCommunications {
                             ReturnString(ctx, _lagHtmlForm(postData, brukernavn));
                         }
                     } else {
-                        ctx.Redirect("rules");
+                        ctx.Redirect(CommonConfig.UrlFolders.RegelSetupServerFolder);
                     }
                 }
             } catch(Exception ex) {
@@ -247,8 +247,7 @@ namespace InternalCommunications {
 
 			// RunCompile caches by key, so later calls with the same name reuse the compiled
 			// template.
-			string result = Engine.Razor.RunCompile(formTemplate, "AdjustmentsForm", typeof(Modell), model);
-			return result;
+			return Engine.Razor.RunCompile(formTemplate, "AdjustmentsForm", typeof(Modell), model);
 		}
 
 		void _lastInnHeaderTemplate() {

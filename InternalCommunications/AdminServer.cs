@@ -69,7 +69,7 @@ namespace InternalCommunications {
                             ReturnString(ctx, _lagHtmlForm(postData, brukernavn));
                         }
                     } else {
-                        ctx.Redirect("rules");
+                        ctx.Redirect(CommonConfig.UrlFolders.RegelSetupServerFolder);
                     }
                 }
             } catch(Exception ex) {
@@ -99,16 +99,16 @@ namespace InternalCommunications {
 				// Accepts "h:m" or "h:m:s"; an unparsable value leaves normal time unchanged.
 				if(_tryParseTimeSpanUnlimitedWithSeconds(normaltidTekst, out normaltid)) {
 					actions.Add(t => {
-									double tmp = t.TilgjengligNormalTidIDag(_dbcomm.GetNonPersistableRegelSett(), brukernavn);
+									double gjenvaerendeNormaltid = t.TilgjengligNormalTidIDag(_dbcomm.GetNonPersistableRegelSett(), brukernavn);
 
 									double sekunder = normaltid.TotalSeconds;
 									// Entering 0 while the remaining time is already negative
 									// changes nothing, so an overdrawn user is not lifted back to
 									// zero.
-									if(sekunder != 0 || tmp >= 0) {
+									if(sekunder != 0 || gjenvaerendeNormaltid >= 0) {
 										// The difference is booked as extra time for today. With
 										// 1:00:00 remaining and 1:30:00 entered, 1800 s is added.
-										double sekunderForskjell = sekunder - tmp;
+										double sekunderForskjell = sekunder - gjenvaerendeNormaltid;
 
 										t.LeggTilEkstratid(brukernavn, DateTime.Now.Date, sekunderForskjell);
 									}
@@ -291,8 +291,7 @@ namespace InternalCommunications {
 
 			_lastInnHeaderTemplate();
 
-			string result = Engine.Razor.RunCompile(formTemplate, "AdminForm", typeof(Modell), model);
-			return result;
+			return Engine.Razor.RunCompile(formTemplate, "AdminForm", typeof(Modell), model);
 		}
 
 		void _lastInnHeaderTemplate() {

@@ -17,7 +17,6 @@ namespace InternalCommunications
         string _url;
         IDBCommunication2 _dbcomm;
         ITidsTracker _tracker;
-        Action<string> _logMessage;
         List<AdvarselInfo> _alleredeVisteAdvarslerDenneSesjonen = new List<AdvarselInfo>();
         object _lock = new object();
 
@@ -27,7 +26,6 @@ namespace InternalCommunications
             _url = url;
             _dbcomm = dbcomm;
             _tracker = tracker;
-            _logMessage = logMessage;
             tracker.ByttetBruker += tracker_ByttetBruker;
         }
 

@@ -63,14 +63,12 @@ namespace InternalCommunications
 
         public static string EncryptAndEscape(string str, string passord)
         {
-            string encryptet = Encrypt(str, passord);
-            return Uri.EscapeDataString(encryptet);
+            return Uri.EscapeDataString(Encrypt(str, passord));
         }
 
         public static string UnescapeAndDecrypt(string settingsString, string passord)
         {
-            string escaped = Uri.UnescapeDataString(settingsString);
-            return Decrypt(escaped, passord);
+            return Decrypt(Uri.UnescapeDataString(settingsString), passord);
         }
     }
 }

@@ -12,16 +12,16 @@ namespace InternalCommunications
     {
         public static void ReturnString(this HttpListenerContext ctx, string s)
         {
-            var context = ctx.Response;
+            var response = ctx.Response;
             try
             {
                 byte[] bytes = System.Text.Encoding.UTF8.GetBytes(s);
-                context.ContentLength64 = bytes.Length;
-                context.OutputStream.Write(bytes, 0, bytes.Length);
+                response.ContentLength64 = bytes.Length;
+                response.OutputStream.Write(bytes, 0, bytes.Length);
             }
             finally
             {
-                context.OutputStream.Close();
+                response.OutputStream.Close();
             }
         }
 
@@ -64,8 +64,8 @@ namespace InternalCommunications
 
         public static IDictionary<string, string> GetPostData(this HttpListenerContext ctx)
         {
-            String queryString = new StreamReader(ctx.Request.InputStream).ReadToEnd();
-            return _parse(queryString);
+            String postData = new StreamReader(ctx.Request.InputStream).ReadToEnd();
+            return _parse(postData);
         }
 
         private static IDictionary<string, string> _parse(string postData)

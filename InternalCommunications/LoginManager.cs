@@ -39,7 +39,7 @@ namespace InternalCommunications
                 ctx.ReturnString("No password set. Please set a password using the TimeBreak Control Panel application.");
                 return false;
             }
-            var innloggingsstatus = sjekkStatus(ctx);
+            var innloggingsstatus = _sjekkStatus(ctx);
             if (innloggingsstatus == Status.InnloggetMedCookie)
                 return true;
 
@@ -60,7 +60,7 @@ namespace InternalCommunications
                 ctx.Response.Headers.Add("Set-Cookie", _cookieName + "=''");
         }
         
-        private Status sjekkStatus(HttpListenerContext ctx)
+        private Status _sjekkStatus(HttpListenerContext ctx)
         {
             if (_cookieOK(ctx))
                 return Status.InnloggetMedCookie;
@@ -79,10 +79,7 @@ namespace InternalCommunications
         {
             try
             {
-                string ticketString = cookie.Value;
-                FormsAuthenticationTicket ticket;
-                ticket = FormsAuthentication.Decrypt(ticketString);
-                return !ticket.Expired;
+                return !FormsAuthentication.Decrypt(cookie.Value).Expired;
             }
             catch (System.Exception)
             {
@@ -150,10 +147,9 @@ namespace InternalCommunications
         {
             using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InternalCommunications.Resources.LoginForm.cshtml");
             string data = new StreamReader(stream).ReadToEnd();
-            var viewBagPassword = new Modell(){FeilPassord = passordOppgitt, PageNr = -pageNr};
+            var modell = new Modell(){FeilPassord = passordOppgitt, PageNr = -pageNr};
             _lastInnHeaderTemplate();
-            string encodedHtml = Engine.Razor.RunCompile(data, "LoginForm", typeof(Modell), viewBagPassword);
-            return encodedHtml;
+            return Engine.Razor.RunCompile(data, "LoginForm", typeof(Modell), modell);
         }
 
         private void _lastInnHeaderTemplate()
@@ -161,7 +157,7 @@ namespace InternalCommunications
             using var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("InternalCommunications.Resources.Header.cshtml");
             string data = new StreamReader(stream).ReadToEnd();
             // Last inn headeren som et template for at partiell rendring i passordskjemaet skal funke
-            string encodedHtml = Engine.Razor.RunCompile(data, "Header.cshtml", typeof(int), 1);
+            Engine.Razor.RunCompile(data, "Header.cshtml", typeof(int), 1);
         }
 
         public class Modell

@@ -141,7 +141,7 @@ namespace InternalCommunications
             postDict[postDict.Keys.FirstOrDefault(k => k.StartsWith(string.Format("knapp_vis_rediger_intervaller_{0}_", brukernr))).Substring(6)] = "true";
          }
 
-         if (postDict.Keys.Any(k => k.StartsWith(string.Format("legg_til_intervall_"))))
+         if (postDict.Keys.Any(k => k.StartsWith("legg_til_intervall_")))
          {
             _leggTilIntervall(postDict, brukernr);
             return;
@@ -207,16 +207,16 @@ namespace InternalCommunications
 
             // Fjern kategorien
             {
-               var categoryIndexForLastRule = int.Parse(slettKategoriIStrSplit[1]);
-               while (postDict.ContainsKey($"kryssregel_kategori_{brukernr}_{i}_{categoryIndexForLastRule + 1}"))
+               var categoryIndex = int.Parse(slettKategoriIStrSplit[1]);
+               while (postDict.ContainsKey($"kryssregel_kategori_{brukernr}_{i}_{categoryIndex + 1}"))
                {
-                  postDict[$"kryssregel_kategori_{brukernr}_{i}_{categoryIndexForLastRule}"] = postDict[$"kryssregel_kategori_{brukernr}_{i}_{categoryIndexForLastRule + 1}"];
-                  postDict[$"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndexForLastRule}"] = postDict[$"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndexForLastRule + 1}"];
-                  categoryIndexForLastRule++;
+                  postDict[$"kryssregel_kategori_{brukernr}_{i}_{categoryIndex}"] = postDict[$"kryssregel_kategori_{brukernr}_{i}_{categoryIndex + 1}"];
+                  postDict[$"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndex}"] = postDict[$"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndex + 1}"];
+                  categoryIndex++;
                }
 
-               postDict.Remove($"kryssregel_kategori_{brukernr}_{i}_{categoryIndexForLastRule}");
-               postDict.Remove($"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndexForLastRule}");
+               postDict.Remove($"kryssregel_kategori_{brukernr}_{i}_{categoryIndex}");
+               postDict.Remove($"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndex}");
             }
 
             // Dersom kryssregelen sto igjen uten kategorier, fjern kryssregelen
@@ -227,14 +227,14 @@ namespace InternalCommunications
                // regelindeksene forblir sammenhengende.
                while (postDict.ContainsKey($"kryssregel_bonustid_{brukernr}_{i + 1}"))
                {
-                  for (int categoryIndexForLastRule = 0; postDict.ContainsKey($"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndexForLastRule}"); categoryIndexForLastRule++)
+                  for (int categoryIndex = 0; postDict.ContainsKey($"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndex}"); categoryIndex++)
                   {
                      // Kategoriene i regel i+1 legges over kategoriene med samme indeks i regel i.
                      // Bare kategorinøkkelen til i+1 fjernes; antallkryss-nøkkelen står igjen til
                      // den blir overskrevet eller skilt fra.
-                     postDict[$"kryssregel_kategori_{brukernr}_{i}_{categoryIndexForLastRule}"] = postDict[$"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndexForLastRule}"];
-                     postDict[$"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndexForLastRule}"] = postDict[$"kryssregel_antallkryss_{brukernr}_{i + 1}_{categoryIndexForLastRule}"];
-                     postDict.Remove($"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndexForLastRule}");
+                     postDict[$"kryssregel_kategori_{brukernr}_{i}_{categoryIndex}"] = postDict[$"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndex}"];
+                     postDict[$"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndex}"] = postDict[$"kryssregel_antallkryss_{brukernr}_{i + 1}_{categoryIndex}"];
+                     postDict.Remove($"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndex}");
                   }
 
                   postDict[$"kryssregel_bonustid_{brukernr}_{i}"] = postDict[$"kryssregel_bonustid_{brukernr}_{i + 1}"];
@@ -273,11 +273,11 @@ namespace InternalCommunications
                // ned. Til slutt ryddes kategoriene på den siste, nå tomme plassen.
                while (postDict.ContainsKey($"kryssregel_bonustid_{brukernr}_{i + 1}"))
                {
-                  for (int categoryIndexForLastRule = 0; postDict.ContainsKey($"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndexForLastRule}"); categoryIndexForLastRule++)
+                  for (int categoryIndex = 0; postDict.ContainsKey($"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndex}"); categoryIndex++)
                   {
-                     postDict[$"kryssregel_kategori_{brukernr}_{i}_{categoryIndexForLastRule}"] = postDict[$"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndexForLastRule}"];
-                     postDict[$"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndexForLastRule}"] = postDict[$"kryssregel_antallkryss_{brukernr}_{i + 1}_{categoryIndexForLastRule}"];
-                     postDict.Remove($"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndexForLastRule}");
+                     postDict[$"kryssregel_kategori_{brukernr}_{i}_{categoryIndex}"] = postDict[$"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndex}"];
+                     postDict[$"kryssregel_antallkryss_{brukernr}_{i}_{categoryIndex}"] = postDict[$"kryssregel_antallkryss_{brukernr}_{i + 1}_{categoryIndex}"];
+                     postDict.Remove($"kryssregel_kategori_{brukernr}_{i + 1}_{categoryIndex}");
                   }
 
                   postDict[$"kryssregel_bonustid_{brukernr}_{i}"] = postDict[$"kryssregel_bonustid_{brukernr}_{i + 1}"];
@@ -623,7 +623,7 @@ namespace InternalCommunications
          var regelsett = _dbcomm.GetNonPersistableRegelSett();
          if (bruker == null) { bruker = _valgtBruker(regelsett, postDict); }
 
-         return _lagAdminForm(_dbcomm.GetNonPersistableRegelSett(), bruker, postDict, errors);
+         return _lagRegelSetupForm(_dbcomm.GetNonPersistableRegelSett(), bruker, postDict, errors);
       }
 
       private string _valgtBruker(IRegelSett regelsett, IDictionary<string, string> postDict)
@@ -631,11 +631,11 @@ namespace InternalCommunications
          // Returner postDict["b"] dersom den er valid, ellers første bruker i regelsett 
          if (postDict.ContainsKey("b"))
          {
-            var tmp = postDict["b"];
+            var brukerNrString = postDict["b"];
             // "b" er en indeks i Brukere, som ellers på siden.
-            if (tmp != null && regelsett.Brukere.Select((navn, nr) => nr.ToString()).Contains(tmp))
+            if (brukerNrString != null && regelsett.Brukere.Select((navn, nr) => nr.ToString()).Contains(brukerNrString))
             {
-               return tmp;
+               return brukerNrString;
             }
          }
          return regelsett.Brukere.FirstOrDefault();
@@ -801,7 +801,7 @@ namespace InternalCommunications
          return toret;
       }
 
-      private string _lagAdminForm(IRegelSett regelsett, string bruker, IDictionary<string, string> givenValues, IEnumerable<string> errors)
+      private string _lagRegelSetupForm(IRegelSett regelsett, string bruker, IDictionary<string, string> givenValues, IEnumerable<string> errors)
       {
          var assembly = Assembly.GetExecutingAssembly();
          var formStream = assembly.GetManifestResourceStream("InternalCommunications.Resources.RegelSetupForm.cshtml");
@@ -844,9 +844,7 @@ namespace InternalCommunications
          // Header-malen kompileres under navnet "Header.cshtml", så skjemamalen kan vise til den.
          _lastInnHeaderTemplate();
 
-         var toret = Engine.Razor.RunCompile(regelsetupForm, "RegelSetupForm", typeof(Modell), model);
-
-         return toret;
+         return Engine.Razor.RunCompile(regelsetupForm, "RegelSetupForm", typeof(Modell), model);
       }
 
       private void _lastInnHeaderTemplate()
