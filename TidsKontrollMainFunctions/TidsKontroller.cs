@@ -3,6 +3,7 @@ using System.Timers;
 using Common;
 using Common.Bokholderi;
 using Common.Regler;
+using CommonConfig;
 using InternalCommunications;
 using TidsTracking;
 
@@ -26,7 +27,7 @@ namespace TidsKontrollMainFunctions
 
         private RegelSetupServer _regelSetupServer;
 
-        private EmbeddedWebServer _embededServer;
+        private EmbeddedWebServer _embeddedServer;
 
         private Logout _logoutServer;
 
@@ -86,10 +87,10 @@ namespace TidsKontrollMainFunctions
 
         private void _startServers()
         {
-            _server = new TilstandServer(_logMessage, _lagUrl("comm"), _dbcomm);
+            _server = new TilstandServer(_logMessage, _lagUrl(UrlFolders.InternTilstandFolder), _dbcomm);
             _server.Run();
 
-            _brukerServer = new BrukerServer(_logMessage, _lagUrl("bruker"), _dbcomm, _tidsTracker);
+            _brukerServer = new BrukerServer(_logMessage, _lagUrl(UrlFolders.BrukerServerFolder), _dbcomm, _tidsTracker);
             _brukerServer.Run();
 
             // One LoginManager, built from the stored password hash, is shared by every page that
@@ -98,22 +99,22 @@ namespace TidsKontrollMainFunctions
             var hashedSettingsPwd = _dbcomm.GetNonPersistableSettings().GetHashedPassord();
             var loginManager = new LoginManager(hashedSettingsPwd);
 
-            _adminServer = new AdminServer(loginManager, _logMessage, _lagUrl(""), _dbcomm);
+            _adminServer = new AdminServer(loginManager, _logMessage, _lagUrl(UrlFolders.AdminServerFolder), _dbcomm);
             _adminServer.Run();
 
-            _adjustmentsServer = new AdjustmentsServer(loginManager, _logMessage, _lagUrl("adj"), _dbcomm);
+            _adjustmentsServer = new AdjustmentsServer(loginManager, _logMessage, _lagUrl(UrlFolders.AdjustmentsServerFolder), _dbcomm);
             _adjustmentsServer.Run();
 
-            _regelSetupServer = new RegelSetupServer(loginManager, _logMessage, _lagUrl("rules"), _dbcomm);
+            _regelSetupServer = new RegelSetupServer(loginManager, _logMessage, _lagUrl(UrlFolders.RegelSetupServerFolder), _dbcomm);
             _regelSetupServer.Run();
             
-            _embededServer = new EmbeddedWebServer(_logMessage, _lagUrl("docs"), "InternalCommunications");
-            _embededServer.Run();
+            _embeddedServer = new EmbeddedWebServer(_logMessage, _lagUrl(UrlFolders.DocsServerFolder), "InternalCommunications");
+            _embeddedServer.Run();
 
-            _logoutServer = new Logout(loginManager, _logMessage, _lagUrl("logout"));
+            _logoutServer = new Logout(loginManager, _logMessage, _lagUrl(UrlFolders.LogoutServerFolder));
             _logoutServer.Run();
 
-            _registerServer = new RegisterServer(loginManager, _logMessage, _lagUrl("register"), _dbcomm);
+            _registerServer = new RegisterServer(loginManager, _logMessage, _lagUrl(UrlFolders.RegisterServerFolder), _dbcomm);
             _registerServer.Run();
         }
 
@@ -129,9 +130,9 @@ namespace TidsKontrollMainFunctions
 
         private void _startClient(TimeSpan interval, TimeSpan timeout)
         {
-            // The client uses the same "comm" name that the state server is given, so both sides
-            // of the state exchange agree on it.
-            _client = new TilstandClient("comm", _dbcomm, interval, timeout);
+            // The client uses the same folder that the state server is given, so both sides of
+            // the state exchange agree on it.
+            _client = new TilstandClient(UrlFolders.InternTilstandFolder, _dbcomm, interval, timeout);
             _client.Run();
         }
 
@@ -152,9 +153,9 @@ namespace TidsKontrollMainFunctions
                     _tidsTracker.TrackTid(secondsElapsed, tilstand, regler, _userLogOut, _userLockSession));
 
             }
-            catch(Exception exx)
+            catch(Exception ex)
             {
-                this._logMessage("t_Tick Exception: " + exx + ", stack trace: " +exx.StackTrace);
+                this._logMessage("t_Tick Exception: " + ex + ", stack trace: " +ex.StackTrace);
                 
             }
         }
