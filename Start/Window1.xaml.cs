@@ -23,10 +23,10 @@ namespace Start
         {
             // BaseDirectory is the launcher's own folder, so the target is found whatever the
             // working directory is.
-            string sControlPanel = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, @"ViewWelcomeMessage.exe");
+            string exePath = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, @"ViewWelcomeMessage.exe");
             try
             {
-                Process.Start(sControlPanel);
+                Process.Start(exePath);
             }
             catch (Exception)
             {

@@ -25,7 +25,7 @@ namespace TimeBreakControlPanel
 		/// </summary>
 		NetworkSettings _settings;    // all changes are done in _settings until "OK" is clicked. Then a ProgressWindow is shown while the changes are made
 
-		static RoutedCommand m_okCommand = null;
+		static RoutedCommand _okCommand = null;
 		/// <summary>
 		/// Created on first access; the CommandBinding and the OK button both get this instance
 		/// through x:Static.
@@ -34,11 +34,11 @@ namespace TimeBreakControlPanel
 		{
 			get
 			{
-				if (m_okCommand == null)
+				if (_okCommand == null)
 				{
-					m_okCommand = new RoutedCommand("OKCommand", typeof(EditNetworkSettingsWindow));
+					_okCommand = new RoutedCommand("OKCommand", typeof(EditNetworkSettingsWindow));
 				}
-				return m_okCommand;
+				return _okCommand;
 			}
 		}
 
@@ -47,7 +47,7 @@ namespace TimeBreakControlPanel
 			InitializeComponent();
 			_settSettings();
 			this.DataContext = _settings;
-			Closed += (s, e) => _removeHostChecher();
+			Closed += (s, e) => _removeHostChecker();
 		}
 
 		private void _settSettings()
@@ -58,7 +58,7 @@ namespace TimeBreakControlPanel
 				CommonConfig.PortNr.GetCurrentPortNr(),
 				Common.DBCommunicationsSingleton.DbComm.GetNonPersistableSettings().GetOtherHosts());
 			
-			// The checker started here is stopped by _removeHostChecher on OK, Cancel and when the
+			// The checker started here is stopped by _removeHostChecker on OK, Cancel and when the
 			// window is closed.
 			_addHostChecker();
 		}
@@ -66,20 +66,20 @@ namespace TimeBreakControlPanel
 		private void _addHostChecker()
 		{
 			string hashedPassword = Common.DBCommunicationsSingleton.DbComm.GetNonPersistableSettings().GetHashedPassord();
-			checker = new HostChecker(
+			_checker = new HostChecker(
 				_settings.Hosts, 
 				hashedPassword,
 				TimeSpan.FromSeconds(2), 
 				TimeSpan.FromSeconds(2));
-			checker.Run();
+			_checker.Run();
 		}
 
-		private void _removeHostChecher()
+		private void _removeHostChecker()
 		{
-			checker.Stop();
+			_checker.Stop();
 		}
 
-		private HostChecker checker;
+		private HostChecker _checker;
 		private void AddButton_Click(object sender, RoutedEventArgs e)
 		{
 			AddComputerWindow addCWindow = new AddComputerWindow();
@@ -131,7 +131,7 @@ namespace TimeBreakControlPanel
 		/* OK button click */
 		private void OKButton_Click(object sender, RoutedEventArgs e)
 		{
-			_removeHostChecher();
+			_removeHostChecker();
 			
 			// Both checks compare against stored values; if neither changed, the service is left
 			// alone and the window just closes.
@@ -239,7 +239,7 @@ namespace TimeBreakControlPanel
 		/* Cancel button click */
 		private void CancelButton_Click(object sender, RoutedEventArgs e)
 		{
-			_removeHostChecher();
+			_removeHostChecker();
 		}
 	}
 }

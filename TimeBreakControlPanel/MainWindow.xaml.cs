@@ -144,8 +144,8 @@ namespace TimeBreakControlPanel
       {
          string path = Path.GetDirectoryName ( Assembly.GetExecutingAssembly ().Location );
          // Looked up next to the executing assembly, not the working directory.
-         string fullReportPath = path + "\\Documentation\\Overview.html";
-         Navigate(fullReportPath);
+         string fullDocumentationPath = path + "\\Documentation\\Overview.html";
+         Navigate(fullDocumentationPath);
       }
 
       private static string GetDefaultBrowserPath ()

@@ -37,7 +37,7 @@ namespace ViewWelcomeMessage
             {
                 // Close runs only if Start does not throw; on failure the welcome window stays
                 // open behind the error message.
-                System.Diagnostics.Process myProcess = System.Diagnostics.Process.Start(exePath);
+                System.Diagnostics.Process.Start(exePath);
                 this.Close();
             }
             catch (Exception)

@@ -76,8 +76,7 @@ namespace TimeBreakControlPanel.OtherHostsSettings
       {
          foreach ( Host host in this._hosts )
          {
-            Host h = host;
-            this._sjekkHostAsync (h);
+            this._sjekkHostAsync ( host );
          }
       }
 
