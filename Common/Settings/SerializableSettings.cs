@@ -147,14 +147,14 @@ namespace Common.Settings
         /// </summary>
         private void _oppdaterHosts(SerializableSettings annetSettObjekt)
         {
-            bool hvisErDenneSinSkalTaFraUansettTidspunkt = _sjekkOmDenneHarInfoDenAndreIkkeHar(annetSettObjekt);
+            bool denneHarInfoDenAndreIkkeHar = _sjekkOmDenneHarInfoDenAndreIkkeHar(annetSettObjekt);
 
             _settInnAllInfoFraAnnetObjekt(annetSettObjekt);
 
             // If this copy held hosts the other lacked, the merged result differs from both, so it
             // is stamped now to spread back out. Otherwise it adopts the other's timestamp, so the
             // two are equal and neither re-merges.
-            if (hvisErDenneSinSkalTaFraUansettTidspunkt)
+            if (denneHarInfoDenAndreIkkeHar)
                 _timeOfLastManualEditOrMerge = DateTime.Now;
             else
                 _timeOfLastManualEditOrMerge = annetSettObjekt._timeOfLastManualEditOrMerge;
